@@ -1,0 +1,1082 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data;
+using System.Data.OleDb;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.WebControls;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.Utilities;
+using Microsoft.SharePoint.WebControls;
+using Microsoft.SharePoint.WebPartPages;
+using System.Configuration;
+using System.Globalization;
+
+namespace DortaTec
+{
+    public class CalvaNex : System.Web.UI.WebControls.WebParts.WebPart
+    {
+        const string FilterNamePrefix = "Filter Value ";
+        const int FilterNumber        = 12;
+
+        private string lit = "";
+        public static string licenseInfo = "";
+
+        public enum ChartTypes
+        {
+            Pie,
+            Pie3D,
+            Line,
+            VerticalBar,
+            HorizontalBar,
+            VerticalStackedBar,
+            HorizontalStackedBar,
+            CombinedBarLine,
+            Donut,
+            Area,
+            Treemap
+        }
+
+        public enum LegendPositions
+        {
+            horizontal_top,
+            horizontal_bottom,
+            vertical_top,
+            vertical_bottom,
+            vertical_left,
+            vertical_right,
+            none,
+            labeled
+        }
+
+        public enum LegendPosition
+        {
+            top,
+            bottom,
+            left,
+            right,
+            inside,
+            none,
+            labeled
+        }
+        private static int SQLChartInstanceCounter = 0;
+
+        private string lic="";
+        private string dmp = "";
+        private bool trace;
+        private bool atLeast1sqlFilter;
+
+        private TextBox[] tbox = new TextBox[10];
+        private DropDownList[] combo = new DropDownList[10];
+        private DateTimeControl[] dtc = new DateTimeControl[10];
+        private ArrayList comboValues = new ArrayList();
+
+        bool wpEditing;
+
+        string[] sFilter;
+        string[] sPreset;
+        bool[] sqlFilter = new bool[99];
+        string yTickStep = "";
+        string cssStyle = "";
+        string backgroundImage = "";
+        string transparency="B0";
+        string labelFormat = "";
+        bool useVizCharts = true;
+        string trendline = "";
+        string trendlineColor="FF0000";
+        string header = "";
+        string footer = "";
+        string chartURL = "https://chart.googleapis.com";
+        int aetrace = 9999;
+        string https = "https";
+        string gridColor = "#ccc";
+        string myField;
+        bool isDisabled;
+        string labelFontSize = "12";
+        string axisLabelFontSize = "13";
+        string legendFontSize = "12";
+        string axisFormat = "";
+        string axisExtra = "";
+        string wpInstance = "";
+        string chartAreaHeight = "";
+        string chartAreaWidth = "";
+        string baseline = "";
+        int SPVersion;
+        bool elevated;
+        int SPBuild;
+        bool isTile;
+        bool dataColumnIsCurrency;
+        bool centerChart;
+        bool annotate;
+        bool isSPFx;
+        string searchFilter = "";
+        int Licensed;
+        bool annotateInside=false;
+        IWebPartField myProvider = null;
+
+        protected string _StrConnection = "";
+        [WebDescription("Enter the Database Connection String")]
+        [Personalizable()]
+        [WebBrowsable(true)]
+        [WebDisplayName("DB Connection String")]
+        public string StrConnection
+        {
+            get
+            {
+                return this._StrConnection;
+            }
+            set
+            {
+                this._StrConnection = value;
+            }
+        }
+
+        protected string _Password = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the Connection string password")]
+        [Personalizable()]
+        [WebDisplayName("Connection Password")]
+        public string Password
+        {
+            get
+            {
+                return this._Password;
+            }
+            set
+            {
+                this._Password = value;
+            }
+        }
+
+        protected string _InnerPassword;
+        [Personalizable()]
+        [WebBrowsable(false)]
+        [WebDisplayName("Hidden Password")]
+        public string InnerPassword
+        {
+            get
+            {
+                return this._InnerPassword;
+            }
+            set
+            {
+                this._InnerPassword = value;
+            }
+        }
+
+        protected string _Query = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the SQL SELECT statement")]
+        [Personalizable()]
+        [WebDisplayName("SQL Query")]
+        public string Query
+        {
+            get
+            {
+                return this._Query;
+            }
+            set
+            {
+                this._Query = value;
+            }
+        }
+
+        protected string _DataField = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the name of the column(s) containing the chart data values to be mapped")]
+        [Personalizable()]
+        [WebDisplayName("Data Series Column Name(s)")]
+        public string DataField
+        {
+            get
+            {
+                return this._DataField;
+            }
+            set
+            {
+                this._DataField = value;
+            }
+        }
+
+        protected string _LabelField = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the name of the column containing the chart labels")]
+        [Personalizable()]
+        [WebDisplayName("Label Column Name")]
+        public string LabelField
+        {
+            get
+            {
+                return this._LabelField;
+            }
+            set
+            {
+                this._LabelField = value;
+            }
+        }
+
+        protected ChartTypes _ChartType = ChartTypes.Pie;
+        [WebBrowsable(true)]
+        [WebDescription("Select a chart type")]
+        [Personalizable()]
+        [WebDisplayName("Chart Type")]
+        public ChartTypes ChartType
+        {
+            get
+            {
+                return this._ChartType;
+            }
+            set
+            {
+                this._ChartType = value;
+            }
+        }
+
+        protected string _ChartTitle = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the title of chart")]
+        [Personalizable()]
+        [WebDisplayName("Chart Title")]
+        public string ChartTitle
+        {
+            get
+            {
+                return this._ChartTitle;
+            }
+            set
+            {
+                this._ChartTitle = value;
+            }
+        }
+
+        protected string _ChartCaption = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the optional caption for the chart")]
+        [Personalizable()]
+        [WebDisplayName("Chart Caption")]
+        public string ChartCaption
+        {
+            get
+            {
+                return this._ChartCaption;
+            }
+            set
+            {
+                this._ChartCaption = value;
+            }
+        }
+
+        protected int _ChartWidth = 320;
+        [WebBrowsable(true)]
+        [WebDescription("Enter the Chart width in pixels")]
+        [Personalizable()]
+        [WebDisplayName("Chart width (px)")]
+        public int ChartWidth
+        {
+            get
+            {
+                return this._ChartWidth;
+            }
+            set
+            {
+                this._ChartWidth = value;
+            }
+        }
+
+        protected int _ChartHeight = 240;
+        [WebBrowsable(true)]
+        [WebDescription("Enter the Chart height in pixels")]
+        [Personalizable()]
+        [WebDisplayName("Chart height (px)")]
+        public int ChartHeight
+        {
+            get
+            {
+                return this._ChartHeight;
+            }
+            set
+            {
+                this._ChartHeight = value;
+            }
+        }
+
+        protected string _ChartColor = "";
+        [WebBrowsable(true)]
+        [WebDescription("Chart color (HTML color names or Hex #RRGGBB color values)")]
+        [Personalizable()]
+        [WebDisplayName("Chart Color")]
+        public string ChartColor
+        {
+            get
+            {
+                return this._ChartColor;
+            }
+            set
+            {
+                this._ChartColor = value;
+            }
+        }
+
+        protected string _BGColor = "";
+        [WebBrowsable(true)]
+        [WebDescription("Chart background color (HTML color name or Hex #RRGGBB color value)")]
+        [Personalizable()]
+        [WebDisplayName("Chart Background Color")]
+        public string BGColor
+        {
+            get
+            {
+                return this._BGColor;
+            }
+            set
+            {
+                this._BGColor = value;
+            }
+        }
+
+        protected LegendPositions _ChartLegend;
+
+        protected LegendPosition _ChartLegendPosition = LegendPosition.none;
+        [WebBrowsable(false)]
+        [WebDescription("Select the position of the chart legend")]
+        [Personalizable()]
+        [WebDisplayName("Chart Legend Position")]
+        public LegendPositions ChartLegend
+        {
+            get
+            {
+                return this._ChartLegend;
+            }
+            set
+            {
+                this._ChartLegend = value;
+            }
+        }
+
+
+        [WebBrowsable(true)]
+        [WebDescription("Select the position of the chart legend")]
+        [Personalizable()]
+        [WebDisplayName("Chart Legend Position")]
+        public LegendPosition ChartLegendPosition
+        {
+            get
+            {
+                return this._ChartLegendPosition;
+            }
+            set
+            {
+                this._ChartLegendPosition = value;
+            }
+        }
+
+        protected string _AxisLabels = "";
+        [WebBrowsable(true)]
+        [WebDescription("optional axis labels for the X and Y axis (bar and line charts only)")]
+        [Personalizable()]
+        [WebDisplayName("Chart Axis Labels")]
+        public string AxisLabels
+        {
+            get
+            {
+                return this._AxisLabels;
+            }
+            set
+            {
+                this._AxisLabels = value;
+            }
+        }
+
+        protected string _ExtraParameters = "";
+        [WebBrowsable(true)]
+        [WebDescription("append optional Google Chart parameters")]
+        [Personalizable()]
+        [WebDisplayName("Extra Chart Parameters")]
+        public string ExtraParameters
+        {
+            get
+            {
+                return this._ExtraParameters;
+            }
+            set
+            {
+                this._ExtraParameters = value;
+            }
+        }
+
+        protected string _SearchFilter = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the column name(s) for interactive searching")]
+        [Personalizable()]
+        [WebDisplayName("Search Filter(s)")]
+        public string SearchFilter
+        {
+            get
+            {
+                return this._SearchFilter;
+            }
+            set
+            {
+                this._SearchFilter = value;
+            }
+        }
+
+        protected string _SearchFilterButton = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the text of the Search Filter button (leave this field empty to suppress the button)")]
+        [Personalizable()]
+        [WebDisplayName("Search Filter Button")]
+        public string SearchFilterButton
+        {
+            get
+            {
+                return this._SearchFilterButton;
+            }
+            set
+            {
+                this._SearchFilterButton = value;
+            }
+        }
+
+        protected string _SearchFilterReset = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter the text of the Search Filter Reset button (leave this field empty to suppress the button)")]
+        [Personalizable()]
+        [WebDisplayName("Search Filter Reset Button")]
+        public string SearchFilterReset
+        {
+            get
+            {
+                return this._SearchFilterReset;
+            }
+            set
+            {
+                this._SearchFilterReset = value;
+            }
+        }
+
+
+        [WebBrowsable(true)]
+        [WebDescription("Dump data and labels returned by the SQL query")]
+        [Personalizable()]
+        [WebDisplayName("Inspect SQL Query Data")]
+        public bool DumpData
+        {
+            get
+            {
+                return _DumpData;
+            }
+            set
+            {
+                this._DumpData = value;
+            }
+        }
+        protected bool _DumpData = false;
+
+
+
+        [WebBrowsable(true)]
+        [WebDescription("Enter the page refresh interval in minutes (0 = no page refresh)")]
+        [Personalizable()]
+        [WebDisplayName("Page Refresh Interval")]
+        public int PageReload
+        {
+            get
+            {
+                return this._PageReload;
+            }
+            set
+            {
+                this._PageReload = value;
+            }
+        }
+        protected int _PageReload = 0;
+
+        protected string _Options = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter additional web part options as needed")]
+        [Personalizable()]
+        [WebDisplayName("Options")]
+        public string Options
+        {
+            get
+            {
+                return this._Options;
+            }
+            set
+            {
+                this._Options = value;
+            }
+        }
+
+        protected string _LicenseKey = "";
+        [WebBrowsable(true)]
+        [WebDescription("Enter your Product License Key")]
+        [Personalizable()]
+        [WebDisplayName("License Key")]
+        public string LicenseKey
+        {
+            get
+            {
+                return this._LicenseKey;
+            }
+            set
+            {
+                this._LicenseKey = value;
+            }
+        }
+
+        protected DateTime _InstallDate;
+        [WebBrowsable(false)]
+        [Personalizable()]
+        [WebDisplayName("Install Date")]
+        public DateTime InstallDate
+        {
+            get
+            {
+                return _InstallDate;
+            }
+            set
+            {
+                this._InstallDate = value;
+            }
+        }
+
+
+
+        private void ReceiveField(object objField)
+        {
+            if( trace ) {
+                dmp += "<li><b>ReceiveField</b>";
+            }
+            if (objField != null && !(objField is DBNull))
+            {
+                myField = (string)objField;
+                if (trace)
+                {
+                    dmp += ":Field Value=" + SPEncode.HtmlEncode(myField);
+                }
+            }
+        }
+
+        [ConnectionConsumer("Field Value")]
+        public void SetConsumerFieldConnection(IWebPartField provider)
+        {
+            myProvider = provider;
+
+            if (trace) 
+            {
+                dmp += "<li>SetConsumerFieldConnection";
+            }
+
+            provider.GetFieldValue(ReceiveField);
+        }
+
+        List<IFilterValues> filterProviders = new List<IFilterValues>();
+        [ConnectionConsumer("Filter Values", "IFilterValues", AllowsMultipleConnections = true)]
+        public void SetConsumerFilterConnection(IFilterValues filterProvider)
+        {
+            if( trace ) {
+                dmp += "<li><b>SetConsumerFilterConnection</b>";
+            }
+            filterProviders.Add(filterProvider);
+
+            if (null != filterProvider)
+            {
+                List<ConsumerParameter> parameters = new List<ConsumerParameter>();
+
+                for (int i = 1; i <= FilterNumber; i++)
+                {
+                    parameters.Add(new ConsumerParameter(FilterNamePrefix + "{" + i + "}",
+                        ConsumerParameterCapabilities.SupportsAllValue | ConsumerParameterCapabilities.SupportsMultipleValues | ConsumerParameterCapabilities.SupportsSingleValue));
+                }
+                filterProvider.SetConsumerParameters(new ReadOnlyCollection<ConsumerParameter>(parameters));
+            }
+        }
+        public override EditorPartCollection CreateEditorParts()
+        {
+            ArrayList arrayList = new ArrayList();
+            MyEditor myEditor = new MyEditor();
+            myEditor.ID = this.ID+"_editorPart";
+            arrayList.Add(myEditor);
+            return new EditorPartCollection(arrayList);
+        }
+
+
+        protected override void CreateChildControls()
+        {
+            isDisabled = (Page.Request.QueryString["AEdisabled"]=="1" || Title.EndsWith("/disabled"));            
+
+            if( isDisabled ) {
+                return;
+            }
+            dmp += "<li><b>CreateChildControls</b>";
+            base.CreateChildControls();
+            SQLChartInstanceCounter++;
+            wpInstance = "CalvaNex" + (SQLChartInstanceCounter % 100);
+
+            isTile = HttpContext.Current.Request.QueryString["wp"] != null;
+            isSPFx = !string.IsNullOrEmpty(Page.Request.QueryString["ifr"]);
+
+            if ( HttpContext.Current.Request.QueryString["aetrace"]!=null) {
+                aetrace = int.Parse(HttpContext.Current.Request.QueryString["aetrace"]);
+                if( aetrace != 0 ) {
+                    trace = true;
+                }
+            }
+
+            if ( HttpContext.Current.Request.QueryString["goo"] != null) {
+                useVizCharts = false;
+            }
+
+            string newURL = ConfigurationManager.AppSettings["AEGC_ChartURL"];
+            if (!string.IsNullOrEmpty(newURL)) {
+                chartURL = newURL;
+            }
+
+
+            foreach (string opt in _Options.Split(new char[] { '|' }))
+            {
+                string o = opt;
+                string p = "";
+                int x = o.IndexOf("=");
+                if (x > 0) {
+                  p = o.Substring(x+1);
+                  o = o.Substring(0,x);
+                }
+                switch (o.ToLower())
+                {
+                    case "ytickstep":
+                        yTickStep = p;
+                        break;
+                    case "backgroundimage":
+                        backgroundImage = p;
+                        break;
+                    case "transparency":
+                        transparency = p;
+                        break;
+                    case "elevated":
+                        elevated = ( p=="1");
+                        break;
+                    case "labelformat":
+                        labelFormat = p;
+                        break;
+                    case "trace":
+                        trace = ( p== "1");
+                        break;
+                    case "version":
+                        useVizCharts = (p == "1");
+                        break;
+                    case "trendline":
+                        trendline = p;
+                        break;
+                    case "trendlinecolor":
+                        trendlineColor = p;
+                        break;
+                    case "header":
+                        header = p;
+                        break;
+                    case "footer":
+                        footer = p;
+                        break;
+                    case "provider":
+                        chartURL = p;
+                        break;
+                    case "https":
+                        if ( p=="1") {
+                            https = "http";
+                        }
+                        break;
+                    case "gridcolor":
+                        gridColor = p;
+                        break;
+                    case "labelfontsize":
+                        labelFontSize = p;
+                        break;
+                    case "axislabelfontsize":
+                        axisLabelFontSize = p;
+                        break;
+                    case "legendfontsize":
+                        legendFontSize = p;
+                        break;
+                    case "axisformat":
+                        axisFormat = p;
+                        break;
+                    case "axisextra":
+                        axisExtra = p;
+                        break;
+                    case "chartheight":
+                        chartAreaHeight = p;
+                        break;
+                    case "chartwidth":
+                        chartAreaWidth = p;
+                        break;
+                    case "annotate":
+                        annotate = (p == "1" || p == "2");
+                        if (p == "2")
+                        {
+                            annotateInside = true;
+                        }
+                        break;
+                    case "baseline":
+                        baseline = p;
+                        break;
+
+                    case "css":
+                        cssStyle = p;
+                        break;
+                }
+                dmp += "<li>Option " + o + "=" + p;
+            }
+
+            if (trace)
+            {
+                dmp += "<li>Postback=" + Page.IsPostBack;
+            }
+
+            SPVersion = SPFarm.Local.BuildVersion.Major;
+            SPBuild = SPFarm.Local.BuildVersion.Build;
+
+            if (trace)
+            {
+                dmp += "<li>SP Version="+SPVersion+"|Build="+SPBuild;
+            }
+
+            CssClass = "AESM";
+
+            searchFilter = _SearchFilter;
+
+            if (HttpContext.Current.Request.QueryString["filter"] != null)
+            {
+                searchFilter = HttpContext.Current.Request.QueryString["filter"];
+            }
+
+            if (!string.IsNullOrEmpty(searchFilter))
+            {
+                sFilter = searchFilter.Split(new char[] { ';' });
+                sPreset = searchFilter.Split(new char[] { ';' });
+
+                bool isTable=false;
+                for (int i=0;i<sFilter.Length;i++)
+                {
+                    if (sFilter[i].StartsWith("#") || sFilter[i].StartsWith("~#"))
+                    {
+                        isTable = true;
+                    }
+                }
+
+                Controls.Add(new LiteralControl("<div class=AESCFilter style='background-color:#f3f3f3; width:100%; padding-left:2px; margin-top:5px; margin-bottom:4px'>"));
+
+                if (isTable) {
+                    Controls.Add(new LiteralControl("<table class=AESCFilter style='background-color:#f3f3f3'><tr>"));
+                    if (SPVersion == 14) {
+                      cssStyle = ".ms-dtinput {padding-right:3px};" + cssStyle;
+                    }
+                }
+
+                for (int i = 0; i < sFilter.Length; i++)
+                {
+
+                    Label l = new Label();
+                    l.ID = "AESCtboxlbl" + i;
+
+                    if ( i > 0)
+                    {
+                        l.Text = "&nbsp;&nbsp;";
+                    }
+
+
+                    string colName = sFilter[i];
+                    string label = colName;
+                    string preset = "";
+
+                    if ( colName.Contains("|")) 
+                    {
+                       int x = colName.IndexOf("|");
+                       label = colName.Substring(x+1);
+                       colName = colName.Substring(0,x);
+                    }
+
+                    if (colName.Contains("="))
+                    {
+                        int x = colName.IndexOf("=");
+                        preset = colName.Substring(x + 1);
+                        colName = colName.Substring(0, x);
+
+                        if (preset.Contains("{year}"))
+                        {
+                            preset = preset.Replace("{year}", DateTime.Today.Year.ToString());
+                        }
+
+                        if (preset.Contains("{month}"))
+                        {
+                            preset = preset.Replace("{month}", DateTime.Today.Month.ToString());
+                        }
+                        if (preset.Contains("{monthname}"))
+                        {
+                            preset = preset.Replace("{monthname}", DateTime.Today.ToString("MMMM", CultureInfo.CurrentCulture));
+                        }
+                        if (preset.Contains("{mmm}"))
+                        {
+                            preset = preset.Replace("{mmm}", DateTime.Today.ToString("MMM", CultureInfo.CurrentCulture));
+                        }
+
+                        if (preset.Contains("{day}"))
+                        {
+                            preset = preset.Replace("{day}", DateTime.Today.Day.ToString());
+                        }
+
+                        if (label.Contains("=")) {
+                           x = label.IndexOf("=");
+                           label = label.Substring(0,x);
+                        }
+
+                    }
+
+                    sFilter[i]  = colName;
+                    sPreset[i] = preset;
+                    sqlFilter[i] = false;
+
+
+                    if (label.StartsWith("@") || label.StartsWith("!") || label.StartsWith("#"))
+                    {
+                        label = label.Substring(1);
+                    }
+                    l.Text += label + ":&nbsp;";
+                    l.EnableViewState = false;
+
+                    if(isTable) {Controls.Add(new LiteralControl("<td>"));}
+                    Controls.Add(l);
+                    if (isTable) { Controls.Add(new LiteralControl("</td><td>")); }
+
+                    comboValues.Add(new ArrayList());
+
+                    if (colName.StartsWith("@"))
+                    {
+                        combo[i] = new DropDownList();
+                        combo[i].ID = "AESCcombo" + ID + i;
+                        combo[i].AutoPostBack = ( string.IsNullOrEmpty(_SearchFilterButton));
+                        combo[i].EnableViewState = true;
+                        if (preset != "" && !Page.IsPostBack) {
+                            combo[i].SelectedValue = preset;
+                            if (trace) { dmp += "<br>Filter Preset=" + SPEncode.HtmlEncode(preset); }
+                        }
+
+                        Controls.Add(combo[i]);
+                    }
+                    else if (colName.StartsWith("#"))
+                    {
+                            dtc[i] = new DateTimeControl();
+                            dtc[i].ID = "AESC" + ID + "dtc" + i;
+                            dtc[i].AutoPostBack = true;
+                            dtc[i].LocaleId = SPContext.Current.Web.Locale.LCID;
+                            dtc[i].DateOnly = true;
+                            dtc[i].EnableViewState = false;
+
+                            if (preset != "" && !Page.IsPostBack)
+                            {
+                                if (preset == "{today}")
+                                {
+                                    dtc[i].SelectedDate = DateTime.Today;
+                                }
+                                else {
+                                    if (trace) { dmp += "<li>Date Filter Preset=" + SPEncode.HtmlEncode(preset); }
+                                    DateTime outDate;
+                                    if (DateTime.TryParse(preset, out outDate))
+                                    {
+                                        dtc[i].SelectedDate = outDate;
+                                    }
+                                }
+                            }
+
+                            Controls.Add(dtc[i]);
+                    }
+                    else
+                    {
+                        tbox[i] = new TextBox();
+                        tbox[i].ID = "AESCtbox" + ID + i;
+                        tbox[i].AutoPostBack = (string.IsNullOrEmpty(_SearchFilterButton));
+                        tbox[i].CssClass = "ms-input";
+                        tbox[i].Columns = 16;
+                        tbox[i].EnableViewState = false;
+                        if (preset != "" && !Page.IsPostBack) {
+                            tbox[i].Text = preset;
+                            if (trace) { dmp += "<br>Filter Preset=" + SPEncode.HtmlEncode(preset); }
+                        }
+                        Controls.Add(tbox[i]);
+                    }
+
+                    if (isTable) { Controls.Add(new LiteralControl("</td>")); }
+                }
+
+                // search button
+                if (!string.IsNullOrEmpty(_SearchFilterButton))
+                { 
+                    string buttonLabel = _SearchFilterButton;
+
+                    if (buttonLabel.StartsWith("~"))
+                    {
+                        buttonLabel = buttonLabel.Substring(1);
+
+                        if (isTable) { Controls.Add(new LiteralControl("</tr><tr>")); }
+                        else { Controls.Add(new LiteralControl("<br/>")); }
+                    }
+
+                    if (isTable) { Controls.Add(new LiteralControl("<td>")); }
+                    Controls.Add(new LiteralControl("&nbsp;&nbsp;"));
+
+                    Button myButton = new Button();
+                    myButton.ID = "AESCFilterButton";
+                    myButton.Text = " "+buttonLabel+" ";
+                    myButton.CssClass = "UserButton AESCButton";
+
+                    Controls.Add(myButton);
+                    if (isTable) { Controls.Add(new LiteralControl("</td>")); }
+                }
+
+                // reset button
+                if (!string.IsNullOrEmpty(_SearchFilterReset))
+                {
+                    if (isTable) { Controls.Add(new LiteralControl("<td>")); }
+                    Controls.Add(new LiteralControl("&nbsp;<input class='UserButton AESCButton' type='button' onclick='resetAESCfilter()' value='" + _SearchFilterReset + "' />"));
+                    if (isTable) { Controls.Add(new LiteralControl("</td>")); }
+                    this.Page.ClientScript.RegisterClientScriptResource(this.GetType(), "DortaTec.reset.js");
+                }
+
+
+                if (isTable) {
+                    Controls.Add(new LiteralControl("</tr></table>"));
+                }
+                Controls.Add(new LiteralControl("</div>"));
+
+            }
+
+        }
+
+
+        protected override void RenderContents(HtmlTextWriter writer)
+        {
+
+            if (isDisabled)
+            {
+                return;
+            }
+
+            if (trace)
+            {
+                dmp += "<li><b>RenderContents</b>";
+            }
+            EnsureChildControls();
+            RenderChildren(writer);
+
+            if (trace)
+            {
+
+                foreach (IFilterValues filterProvider in filterProviders)
+                {
+                    if (null != filterProvider)
+                    {
+                        if (trace)
+                        {
+                            dmp += "<li>Found filter provider:";
+                        }
+
+                        string filterName = filterProvider.ParameterName;
+                        ReadOnlyCollection<string> values = filterProvider.ParameterValues;
+
+                        if (null != filterName && null != values)
+                        {
+                            if (trace)
+                            {
+                                dmp += "<br>" + SPEncode.HtmlEncode(filterName) + ":";
+                            }
+
+                            foreach (string value in values)
+                            {
+                                if (null == value)
+                                {
+                                    dmp += "<br>&nbsp;&nbsp;&quot;(empty)&quot;/null";
+                                }
+                                else if (0 == value.Length)
+                                {
+                                    dmp += "<br>&nbsp;&nbsp;empty string";
+                                }
+                                else
+                                {
+                                    dmp += "<br>&nbsp;&nbsp;" + SPEncode.HtmlEncode(value);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            dmp += "<br>No filter specified (all).";
+                        }
+                    }
+                    else
+                    {
+                        dmp += "<br>Not connected.";
+                    }
+                    dmp += "<hr>";
+                }
+
+            }
+
+            if (!string.IsNullOrEmpty(header))
+            {
+                writer.Write(header + "<br>");
+            }
+
+            writer.Write(lit);
+
+            if (!string.IsNullOrEmpty(footer))
+            {
+                writer.Write("<br>" + footer);
+            }
+
+            cssStyle += " <![CDATA[ text { alignment-baseline: middle; text-anchor:middle; } ]]>";
+
+            if (!string.IsNullOrEmpty(cssStyle))
+            {
+                writer.Write("<style>" + cssStyle + "</style>");
+            }
+
+            if (isSPFx)
+            {
+                string wpID = HttpContext.Current.Request.QueryString["ifr"];
+                string himes = HttpContext.Current.Request.QueryString["ih"];
+
+                if( trace) {
+                  dmp += "<li>ih="+SPEncode.HtmlEncode(himes);
+                }
+
+                if (string.IsNullOrEmpty(himes)) {
+                  string s = "<script type=\"text/javascript\">\n";
+                  s += "window.onload=function() {window.parent.document.getElementById('AEIF_"+HttpUtility.JavaScriptStringEncode(wpID)+"').height=document.getElementById('" + ClientID + "').scrollHeight};\n";
+                  s += "</script>\n";
+
+                  writer.Write(s);
+                }
+
+            }
+
+
+            if (isTile & Licensed==0)
+            {
+                writer.Write("<div style='clear:both;font-size:12px;line-height:17px;box-sizing:border-box;width:100%;margin-top:6px;background:#eee;padding:8px'><a href='http://www.torvatec.example/apps/page.asp?Q=5910' target=_blank><font color=#c00>Evaluation Version</font></a><br>&copy; 2022 <a href='http://www.torvatec.example' target=_blank>TORVATEC ENGINEERING AG</a></div>");
+            }
+            else if ( lic!="") {
+                writer.Write("<br>"+lic);
+            }
+
+            if( trace || _DumpData) {
+                writer.Write("<ul style='font:8pt Consolas;color:black;background-color:#ffffcc;padding-left:1.5em'>" + dmp + "</ul>");
+            }
+
+        }
+
+    }
+}
