@@ -16,6 +16,8 @@ using Microsoft.SharePoint.WebPartPages;
 using System.Configuration;
 using System.Globalization;
 
+[assembly: WebResource("DortaTec.reset.js", "text/javascript")]
+
 namespace DortaTec
 {
     public class CalvaNex : System.Web.UI.WebControls.WebParts.WebPart
