@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Data.Common;
 using System.Data.OleDb;
 using System.Web;
 using System.Web.UI;
@@ -15,6 +16,7 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 using System.Configuration;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 [assembly: WebResource("DortaTec.reset.js", "text/javascript")]
 
@@ -841,7 +843,7 @@ namespace DortaTec
 
                     sFilter[i]  = colName;
                     sPreset[i] = preset;
-                    sqlFilter[i] = false;
+                    sqlFilter[i] = colName.StartsWith("!");
 
 
                     if (label.StartsWith("@") || label.StartsWith("!") || label.StartsWith("#"))
@@ -957,6 +959,234 @@ namespace DortaTec
 
             }
 
+        }
+
+
+        protected override void OnPreRender(EventArgs e)
+        {
+            base.OnPreRender(e);
+            EnsureChildControls();
+
+            if (isDisabled || string.IsNullOrEmpty(_Query))
+            {
+                return;
+            }
+
+            if (trace)
+            {
+                dmp += "<li><b>OnPreRender</b>";
+            }
+
+            if (elevated)
+            {
+                SPSecurity.RunWithElevatedPrivileges(GetData);
+            }
+            else
+            {
+                GetData();
+            }
+        }
+
+        private void GetData()
+        {
+            string providerName = ConfigurationManager.AppSettings["AEGC_DbProvider"];
+            if (string.IsNullOrEmpty(providerName))
+            {
+                providerName = "System.Data.OleDb";
+            }
+
+            DataTable table = new DataTable();
+            try
+            {
+                DbProviderFactory factory = DbProviderFactories.GetFactory(providerName);
+                using (DbConnection conn = factory.CreateConnection())
+                {
+                    string password = string.IsNullOrEmpty(_InnerPassword) ? _Password : _InnerPassword;
+                    string connection = _StrConnection;
+                    if (!string.IsNullOrEmpty(password))
+                    {
+                        connection += ";Password=" + password;
+                    }
+                    conn.ConnectionString = connection;
+
+                    DbCommand cmd = conn.CreateCommand();
+                    cmd.CommandText = BindQuery(cmd);
+                    if (trace)
+                    {
+                        dmp += "<li>Provider=" + SPEncode.HtmlEncode(providerName) + "<li>SQL=" + SPEncode.HtmlEncode(cmd.CommandText);
+                    }
+
+                    DbDataAdapter adapter = factory.CreateDataAdapter();
+                    adapter.SelectCommand = cmd;
+                    adapter.Fill(table);
+                }
+            }
+            catch (Exception ex)
+            {
+                lit = "<div style='color:#c00'>SQL error: " + SPEncode.HtmlEncode(ex.Message) + "</div>";
+                return;
+            }
+
+            string[] dataFields = _DataField.Split(new char[] { ',' });
+            ArrayList columns = new ArrayList();
+            columns.Add(_LabelField);
+            for (int d = 0; d < dataFields.Length; d++)
+            {
+                dataFields[d] = dataFields[d].Trim();
+                columns.Add(dataFields[d]);
+            }
+            for (int i = 0; sFilter != null && i < sFilter.Length; i++)
+            {
+                if (!sqlFilter[i])
+                {
+                    columns.Add(sFilter[i].TrimStart('@', '#'));
+                }
+            }
+            foreach (string column in columns)
+            {
+                if (!table.Columns.Contains(column))
+                {
+                    lit = "<div style='color:#c00'>Column not found: " + SPEncode.HtmlEncode(column) + "</div>";
+                    return;
+                }
+            }
+
+            // drop-down filters: the distinct values of the query's rows, on the first load
+            for (int i = 0; sFilter != null && i < sFilter.Length; i++)
+            {
+                if (combo[i] != null && !Page.IsPostBack)
+                {
+                    ArrayList values = (ArrayList)comboValues[i];
+                    foreach (DataRow row in table.Rows)
+                    {
+                        string value = row[sFilter[i].Substring(1)].ToString();
+                        if (!values.Contains(value))
+                        {
+                            values.Add(value);
+                        }
+                    }
+                    combo[i].Items.Add("");
+                    foreach (string value in values)
+                    {
+                        combo[i].Items.Add(value);
+                    }
+                    combo[i].SelectedIndex = Math.Max(0, values.IndexOf(sPreset[i]) + 1);
+                }
+            }
+
+            List<DataRow> rows = new List<DataRow>();
+            foreach (DataRow row in table.Rows)
+            {
+                if (RowMatchesFilters(row))
+                {
+                    rows.Add(row);
+                }
+            }
+
+            if (trace || _DumpData)
+            {
+                dmp += "<li>Rows=" + rows.Count;
+                foreach (DataRow row in rows)
+                {
+                    dmp += "<li>" + SPEncode.HtmlEncode(row[_LabelField].ToString());
+                    foreach (string field in dataFields)
+                    {
+                        dmp += " | " + SPEncode.HtmlEncode(row[field].ToString());
+                    }
+                }
+            }
+        }
+
+        // The in-page filters: text box (contains, ignoring case), drop-down (equal) and date box (same day).
+        private bool RowMatchesFilters(DataRow row)
+        {
+            for (int i = 0; sFilter != null && i < sFilter.Length; i++)
+            {
+                string column = sFilter[i].TrimStart('@', '#');
+                if (tbox[i] != null && !sqlFilter[i] && tbox[i].Text != "" && row[column].ToString().IndexOf(tbox[i].Text, StringComparison.CurrentCultureIgnoreCase) < 0)
+                {
+                    return false;
+                }
+                if (combo[i] != null && combo[i].SelectedValue != "" && row[column].ToString() != combo[i].SelectedValue)
+                {
+                    return false;
+                }
+                if (dtc[i] != null && !dtc[i].IsDateEmpty && (row[column] is DBNull || Convert.ToDateTime(row[column]).Date != dtc[i].SelectedDate.Date))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        // The Query with each placeholder replaced by ? parameters, bound in the order they stand.
+        private string BindQuery(DbCommand cmd)
+        {
+            string sql = "";
+            int last = 0;
+            foreach (Match m in Regex.Matches(_Query, @"\{([^{}]+)\}"))
+            {
+                ArrayList values = PlaceholderValues(m.Groups[1].Value);
+                if (values == null)
+                {
+                    continue;
+                }
+                string marks = "";
+                foreach (object value in values)
+                {
+                    DbParameter parameter = cmd.CreateParameter();
+                    parameter.DbType = DbType.String;
+                    parameter.Value = (value == null) ? DBNull.Value : value;
+                    cmd.Parameters.Add(parameter);
+                    marks += (marks == "") ? "?" : ", ?";
+                }
+                sql += _Query.Substring(last, m.Index - last) + marks;
+                last = m.Index + m.Length;
+                if (trace)
+                {
+                    dmp += "<li>" + SPEncode.HtmlEncode(m.Value) + "=" + SPEncode.HtmlEncode(string.Join(", ", values.ToArray()));
+                }
+            }
+            return sql + _Query.Substring(last);
+        }
+
+        // {0}: the connected field; {1} to {12}: the connected filter values; {Column}: the !Column search filter.
+        // Null for a placeholder without a value; no list for a name that is not a placeholder.
+        private ArrayList PlaceholderValues(string name)
+        {
+            ArrayList values = new ArrayList();
+            int n;
+            if (name == "0")
+            {
+                values.Add(myField);
+            }
+            else if (int.TryParse(name, out n) && n >= 1 && n <= FilterNumber)
+            {
+                foreach (IFilterValues filterProvider in filterProviders)
+                {
+                    if (null != filterProvider && filterProvider.ParameterName == FilterNamePrefix + "{" + n + "}" && null != filterProvider.ParameterValues)
+                    {
+                        values.AddRange(filterProvider.ParameterValues);
+                    }
+                }
+                if (values.Count == 0)
+                {
+                    values.Add(null);
+                }
+            }
+            else
+            {
+                for (int i = 0; sFilter != null && i < sFilter.Length; i++)
+                {
+                    if (sqlFilter[i] && sFilter[i].Substring(1) == name)
+                    {
+                        values.Add(tbox[i].Text == "" ? null : tbox[i].Text);
+                        return values;
+                    }
+                }
+                return null;
+            }
+            return values;
         }
 
 

@@ -1,5 +1,5 @@
 // Starts the example host on a free loopback port, requests its pages, and writes test pages beside
-// Default.aspx (in example/t/) for the cases Default.aspx can't show.
+// Default.aspx (example/t-*.aspx) for the cases Default.aspx can't show.
 using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
@@ -27,7 +27,6 @@ public class Site : IDisposable
         start.RedirectStandardOutput = true;
         host = Process.Start(start);
         host.StandardOutput.ReadLine();
-        Directory.CreateDirectory(Path.Combine(Dir, "t"));
     }
 
     public void Dispose()
@@ -61,7 +60,7 @@ public class Site : IDisposable
     // `region`, "Filter Value {1}") connected; returns its path.
     public string Page(string name, string attributes)
     {
-        File.WriteAllText(Path.Combine(Dir, "t/" + name + ".aspx"),
+        File.WriteAllText(Path.Combine(Dir, "t-" + name + ".aspx"),
             "<%@ Page Language=\"C#\" %>\n" +
             "<%@ Register TagPrefix=\"DT\" Namespace=\"DortaTec\" Assembly=\"CalvaNex\" %>\n" +
             "<%@ Register TagPrefix=\"SP\" Namespace=\"Microsoft.SharePoint.WebPartPages\" Assembly=\"Microsoft.SharePoint\" %>\n" +
@@ -69,9 +68,9 @@ public class Site : IDisposable
             "<html><body><form runat=\"server\">\n" +
             "<SP:QueryStringFilter runat=\"server\" ID=\"UrlFilter\" QueryStringParameterName=\"region\" ParameterName=\"Filter Value {1}\" />\n" +
             "<SP:WebPartZone runat=\"server\" ID=\"Zone\"><DT:CalvaNex runat=\"server\" ID=\"Chart\" Title=\"Test\"\n" +
-            " StrConnection=\"Driver=PostgreSQL Unicode;Server=127.0.0.1;Port=5432;Database=chart;Uid=chart\" Password=\"chart\"\n" +
+            " StrConnection=\"Driver=PostgreSQL Unicode;Server=127.0.0.1;Port=5432;Database=chart;Uid=chart;UseServerSidePrepare=0\" Password=\"chart\"\n" +
             " LabelField=\"product\" DataField=\"amount\" " + attributes + " />\n" +
             "</SP:WebPartZone></form></body></html>\n");
-        return "t/" + name + ".aspx";
+        return "t-" + name + ".aspx";
     }
 }
