@@ -18,7 +18,7 @@
     <DT:CalvaNex runat="server" ID="Chart" Title="Sales"
         StrConnection="Driver=PostgreSQL Unicode;Server=127.0.0.1;Port=5432;Database=chart;Uid=chart;UseServerSidePrepare=0" Password="chart"
         Query="SELECT region, product, day, amount, cost FROM sales WHERE ({1} IS NULL OR region = {1}) AND ({Minimum} IS NULL OR amount >= CAST({Minimum} AS numeric)) ORDER BY region, product"
-        LabelField="product" DataField="amount,cost" ChartType="VerticalBar" ChartTitle="Sales by product" AxisLabels="Product,Amount"
+        LabelField="product" DataField="amount,cost" ChartType="VerticalBar" ChartTitle="Sales by product" AxisLabels="Product,Amount" ChartLegendPosition="bottom" ChartCaption="Sample data, January 2026"
         SearchFilter="region=North;@product;#day;!Minimum" SearchFilterButton="Search" SearchFilterReset="Reset" DumpData="true" />
 </SP:WebPartZone>
 </form>

@@ -1095,6 +1095,263 @@ namespace DortaTec
                     }
                 }
             }
+
+            try
+            {
+                lit = BuildChart(rows, dataFields);
+            }
+            catch (Exception ex)
+            {
+                lit = "<div style='color:#c00'>Chart error: " + SPEncode.HtmlEncode(ex.Message) + "</div>";
+            }
+        }
+
+        // The chart of the rows: Google Visualization, or an image chart (useVizCharts false).
+        private string BuildChart(List<DataRow> rows, string[] dataFields)
+        {
+            string s = "";
+            double max = 0;
+            bool isPie = (_ChartType == ChartTypes.Pie || _ChartType == ChartTypes.Pie3D || _ChartType == ChartTypes.Donut || _ChartType == ChartTypes.Treemap);
+            bool isTreemap = (_ChartType == ChartTypes.Treemap);
+
+            if (useVizCharts)
+            {
+                string data = "[" + HttpUtility.JavaScriptStringEncode(_LabelField, true) + (isTreemap ? ",'Parent'" : "");
+                string root = "[" + HttpUtility.JavaScriptStringEncode(_LabelField, true) + ",null";
+                string columns = "0";
+                for (int d = 0; d < dataFields.Length; d++)
+                {
+                    data += "," + HttpUtility.JavaScriptStringEncode(dataFields[d], true);
+                    root += ",0";
+                    columns += "," + (d + 1) + ",{calc:'stringify',sourceColumn:" + (d + 1) + ",type:'string',role:'annotation'}";
+                }
+                data += "]";
+                if (isTreemap)
+                {
+                    data += "," + root + "]";
+                }
+                foreach (DataRow row in rows)
+                {
+                    data += ",\n[" + HttpUtility.JavaScriptStringEncode(row[_LabelField].ToString(), true) + (isTreemap ? "," + HttpUtility.JavaScriptStringEncode(_LabelField, true) : "");
+                    foreach (string field in dataFields)
+                    {
+                        data += "," + ChartNumber(row[field], ref max);
+                    }
+                    data += "]";
+                }
+
+                string type = "PieChart";
+                string opts = "title:" + HttpUtility.JavaScriptStringEncode(_ChartTitle, true) + ",width:" + _ChartWidth + ",height:" + _ChartHeight;
+                switch (_ChartType)
+                {
+                    case ChartTypes.Pie3D:
+                        opts += ",is3D:true";
+                        break;
+                    case ChartTypes.Donut:
+                        opts += ",pieHole:0.4";
+                        break;
+                    case ChartTypes.Line:
+                        type = "LineChart";
+                        break;
+                    case ChartTypes.VerticalBar:
+                        type = "ColumnChart";
+                        break;
+                    case ChartTypes.HorizontalBar:
+                        type = "BarChart";
+                        break;
+                    case ChartTypes.VerticalStackedBar:
+                        type = "ColumnChart";
+                        opts += ",isStacked:true";
+                        break;
+                    case ChartTypes.HorizontalStackedBar:
+                        type = "BarChart";
+                        opts += ",isStacked:true";
+                        break;
+                    case ChartTypes.CombinedBarLine:
+                        type = "ComboChart";
+                        opts += ",seriesType:'bars',series:{" + (dataFields.Length - 1) + ":{type:'line'}}";
+                        break;
+                    case ChartTypes.Area:
+                        type = "AreaChart";
+                        break;
+                    case ChartTypes.Treemap:
+                        type = "TreeMap";
+                        break;
+                }
+
+                if (_ChartColor != "")
+                {
+                    opts += ",colors:['" + HttpUtility.JavaScriptStringEncode(_ChartColor.Replace(" ", "")).Replace(",", "','") + "']";
+                }
+                if (_BGColor != "")
+                {
+                    opts += ",backgroundColor:" + HttpUtility.JavaScriptStringEncode(_BGColor, true);
+                }
+                string legend = (_ChartLegendPosition == LegendPosition.inside) ? "in" : _ChartLegendPosition.ToString();
+                opts += ",legend:{position:'" + legend + "',textStyle:{fontSize:" + legendFontSize + "}}";
+                opts += ",pieSliceTextStyle:{fontSize:" + labelFontSize + "}";
+
+                string[] axisLabels = (_AxisLabels + ",").Split(new char[] { ',' });
+                opts += ",hAxis:{title:" + HttpUtility.JavaScriptStringEncode(axisLabels[0].Trim(), true) + ",textStyle:{fontSize:" + axisLabelFontSize + "}}";
+                opts += ",vAxis:{title:" + HttpUtility.JavaScriptStringEncode(axisLabels[1].Trim(), true) + ",textStyle:{fontSize:" + axisLabelFontSize + "},gridlines:{color:" + HttpUtility.JavaScriptStringEncode(gridColor, true) + "}";
+                if (axisFormat != "")
+                {
+                    opts += ",format:" + HttpUtility.JavaScriptStringEncode(axisFormat, true);
+                }
+                if (baseline != "")
+                {
+                    opts += ",baseline:" + baseline;
+                }
+                if (yTickStep != "")
+                {
+                    double step = double.Parse(yTickStep, CultureInfo.InvariantCulture);
+                    string ticks = "0";
+                    for (double tick = step; tick < max + step; tick += step)
+                    {
+                        ticks += "," + tick.ToString(CultureInfo.InvariantCulture);
+                    }
+                    opts += ",ticks:[" + ticks + "]";
+                }
+                if (axisExtra != "")
+                {
+                    opts += "," + axisExtra;
+                }
+                opts += "}";
+
+                if (chartAreaWidth != "" || chartAreaHeight != "")
+                {
+                    opts += ",chartArea:{" + (chartAreaWidth != "" ? "width:" + HttpUtility.JavaScriptStringEncode(chartAreaWidth, true) + "," : "") + (chartAreaHeight != "" ? "height:" + HttpUtility.JavaScriptStringEncode(chartAreaHeight, true) : "") + "}";
+                }
+                if (trendline != "")
+                {
+                    opts += ",trendlines:{0:{type:" + HttpUtility.JavaScriptStringEncode(trendline, true) + ",color:'#" + HttpUtility.JavaScriptStringEncode(trendlineColor) + "'}}";
+                }
+                if (annotate)
+                {
+                    opts += ",annotations:{alwaysOutside:" + (annotateInside ? "false" : "true") + ",textStyle:{fontSize:" + labelFontSize + "}}";
+                }
+                if (_ExtraParameters != "")
+                {
+                    opts += "," + _ExtraParameters;
+                }
+
+                s += "<div id='" + wpInstance + "' style='width:" + _ChartWidth + "px;height:" + _ChartHeight + "px" + (backgroundImage != "" ? ";background:url(" + backgroundImage + ")" : "") + "'></div>\n";
+                s += "<script type='text/javascript' src='" + https + "://www.gstatic.com/charts/loader.js'></script>\n";
+                s += "<script type='text/javascript'>\n";
+                s += "google.charts.load('current', {packages:['corechart','treemap']});\n";
+                s += "google.charts.setOnLoadCallback(function() {\n";
+                s += "var data = google.visualization.arrayToDataTable([" + data + "]);\n";
+                if (labelFormat != "")
+                {
+                    s += "var format = new google.visualization.NumberFormat({pattern:" + HttpUtility.JavaScriptStringEncode(labelFormat, true) + "});\n";
+                    s += "for (var i = " + (isTreemap ? 2 : 1) + "; i < data.getNumberOfColumns(); i++) { format.format(data, i); }\n";
+                }
+                s += "var view = new google.visualization.DataView(data);\n";
+                if (annotate)
+                {
+                    s += "view.setColumns([" + columns + "]);\n";
+                }
+                s += "new google.visualization." + type + "(document.getElementById('" + wpInstance + "')).draw(view, {" + opts + "});\n";
+                s += "});\n</script>\n";
+            }
+            else
+            {
+                string cht = "p";
+                switch (_ChartType)
+                {
+                    case ChartTypes.Pie3D:
+                        cht = "p3";
+                        break;
+                    case ChartTypes.Line:
+                    case ChartTypes.Area:
+                        cht = "lc";
+                        break;
+                    case ChartTypes.VerticalBar:
+                    case ChartTypes.CombinedBarLine:
+                        cht = "bvg";
+                        break;
+                    case ChartTypes.HorizontalBar:
+                        cht = "bhg";
+                        break;
+                    case ChartTypes.VerticalStackedBar:
+                        cht = "bvs";
+                        break;
+                    case ChartTypes.HorizontalStackedBar:
+                        cht = "bhs";
+                        break;
+                }
+
+                List<string> labels = new List<string>();
+                foreach (DataRow row in rows)
+                {
+                    labels.Add(HttpUtility.UrlEncode(row[_LabelField].ToString()));
+                }
+                List<string> series = new List<string>();
+                foreach (string field in dataFields)
+                {
+                    List<string> values = new List<string>();
+                    foreach (DataRow row in rows)
+                    {
+                        values.Add(row[field] is DBNull ? "_" : ChartNumber(row[field], ref max));
+                    }
+                    series.Add(string.Join(",", values.ToArray()));
+                }
+
+                bool isCombined = (_ChartType == ChartTypes.CombinedBarLine);
+                string url = chartURL + "/chart?cht=" + cht + "&chs=" + _ChartWidth + "x" + _ChartHeight;
+                url += "&chd=t" + (isCombined ? "1" : "") + ":" + string.Join("|", series.ToArray()) + "&chds=a";
+                if (isCombined)
+                {
+                    url += "&chm=D,000000," + (dataFields.Length - 1) + ",0,2";
+                }
+                url += isPie ? "&chl=" + string.Join("|", labels.ToArray()) : "&chxt=x,y&chxl=0:|" + string.Join("|", labels.ToArray());
+                if (_ChartTitle != "")
+                {
+                    url += "&chtt=" + HttpUtility.UrlEncode(_ChartTitle);
+                }
+                if (_ChartColor != "")
+                {
+                    url += "&chco=" + HttpUtility.UrlEncode(_ChartColor.Replace("#", "").Replace(" ", ""));
+                }
+                if (_BGColor != "")
+                {
+                    url += "&chf=bg,s," + HttpUtility.UrlEncode(_BGColor.Replace("#", "") + transparency);
+                }
+                if (_ChartLegend != LegendPositions.none && _ChartLegend != LegendPositions.labeled)
+                {
+                    url += "&chdl=" + (isPie ? string.Join("|", labels.ToArray()) : HttpUtility.UrlEncode(string.Join("|", dataFields)));
+                    url += "&chdlp=" + new string[] { "t", "b", "tv", "bv", "l", "r" }[(int)_ChartLegend];
+                }
+                if (yTickStep != "")
+                {
+                    url += "&chxr=1,0," + max.ToString(CultureInfo.InvariantCulture) + "," + HttpUtility.UrlEncode(yTickStep);
+                }
+                url += _ExtraParameters;
+
+                s += "<img src='" + SPEncode.HtmlEncode(url) + "' width='" + _ChartWidth + "' height='" + _ChartHeight + "' alt='" + SPEncode.HtmlEncode(_ChartTitle) + "' />\n";
+            }
+
+            if (_ChartCaption != "")
+            {
+                s += "<div class=AESCCaption>" + SPEncode.HtmlEncode(_ChartCaption) + "</div>\n";
+            }
+            if (_PageReload > 0)
+            {
+                s += "<script type='text/javascript'>setTimeout(function() { window.location.reload(); }, " + (_PageReload * 60000) + ");</script>\n";
+            }
+            return s;
+        }
+
+        // A value as an invariant number for the chart; the largest one is kept in max.
+        private string ChartNumber(object value, ref double max)
+        {
+            if (value is DBNull)
+            {
+                return "null";
+            }
+            double number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+            max = Math.Max(max, number);
+            return number.ToString(CultureInfo.InvariantCulture);
         }
 
         // The in-page filters: text box (contains, ignoring case), drop-down (equal) and date box (same day).

@@ -43,7 +43,7 @@ public class DataTests : IClassFixture<Site>
         string page = site.Post("Default.aspx?region=East&aetrace=1", "Chart$AESCtboxChart0", "", "Chart$AESCtboxChart3", "100");
         Assert.Contains("<li>SQL=SELECT region, product, day, amount, cost FROM sales WHERE (? IS NULL OR region = ?) AND (? IS NULL OR amount &gt;= CAST(? AS numeric))", page);
         Assert.Equal("<li>Rows=1<li>Pears | 130.00 | 85.00", Rows(page));
-        string list = site.Get(site.Page("inlist", "Query=\"SELECT product, amount FROM sales WHERE region IN ({1}) AND region != {0} ORDER BY product\" DumpData=\"true\"") + "?region=East&region=West");
+        string list = site.Get(site.Page("inlist", "Query=\"SELECT product, amount FROM sales WHERE region IN ({1}) AND region != {0} ORDER BY product\" DataField=\"amount\" DumpData=\"true\"") + "?region=East&region=West");
         Assert.Equal("<li>Rows=3<li>Apples | 90.00<li>Pears | 105.00<li>Plums | 85.00", Rows(list));
         Assert.Contains("<li>Rows=0", site.Get("Default.aspx?region=O'Brien"));
     }

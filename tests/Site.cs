@@ -69,7 +69,7 @@ public class Site : IDisposable
             "<SP:QueryStringFilter runat=\"server\" ID=\"UrlFilter\" QueryStringParameterName=\"region\" ParameterName=\"Filter Value {1}\" />\n" +
             "<SP:WebPartZone runat=\"server\" ID=\"Zone\"><DT:CalvaNex runat=\"server\" ID=\"Chart\" Title=\"Test\"\n" +
             " StrConnection=\"Driver=PostgreSQL Unicode;Server=127.0.0.1;Port=5432;Database=chart;Uid=chart;UseServerSidePrepare=0\" Password=\"chart\"\n" +
-            " LabelField=\"product\" DataField=\"amount\" " + attributes + " />\n" +
+            " LabelField=\"product\" " + attributes + " />\n" +
             "</SP:WebPartZone></form></body></html>\n");
         return "t-" + name + ".aspx";
     }
