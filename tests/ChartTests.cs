@@ -1,14 +1,8 @@
 using Xunit;
 
-public class ChartTests : IClassFixture<Site>
+// The chart script and the image chart.
+public partial class WebPartTests
 {
-    Site site;
-
-    public ChartTests(Site site)
-    {
-        this.site = site;
-    }
-
     [Fact]
     public void ScriptHoldsTheFilteredRowsAndTheChartTypesClass()
     {

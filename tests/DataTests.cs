@@ -1,15 +1,9 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-public class DataTests : IClassFixture<Site>
+// The query, its placeholders, the in-page filters and the messages.
+public partial class WebPartTests
 {
-    Site site;
-
-    public DataTests(Site site)
-    {
-        this.site = site;
-    }
-
     static string Rows(string page)
     {
         return Regex.Match(page, "<li>Rows=.*?(?=<li><b>|</ul>)").Value;

@@ -1,15 +1,9 @@
 using System.Text.RegularExpressions;
 using Xunit;
 
-public class FilterBarTests : IClassFixture<Site>
+// The filter bar, its reset script and the URL switches.
+public partial class WebPartTests
 {
-    Site site;
-
-    public FilterBarTests(Site site)
-    {
-        this.site = site;
-    }
-
     [Fact]
     public void DefaultPageShowsTheFilterBarAndServesTheResetScript()
     {

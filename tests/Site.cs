@@ -9,6 +9,16 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 
+public partial class WebPartTests : Xunit.IClassFixture<Site>
+{
+    Site site;
+
+    public WebPartTests(Site site)
+    {
+        this.site = site;
+    }
+}
+
 public class Site : IDisposable
 {
     static readonly string Dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../example"));
