@@ -1096,14 +1096,7 @@ namespace DortaTec
                 }
             }
 
-            try
-            {
-                lit = BuildChart(rows, dataFields);
-            }
-            catch (Exception ex)
-            {
-                lit = "<div style='color:#c00'>Chart error: " + SPEncode.HtmlEncode(ex.Message) + "</div>";
-            }
+            lit = BuildChart(rows, dataFields);
         }
 
         // The chart of the rows: Google Visualization, or an image chart (useVizCharts false).

@@ -13,22 +13,17 @@ namespace Microsoft.SharePoint.WebPartPages
     [Flags]
     public enum ConsumerParameterCapabilities
     {
-        None = 0,
         SupportsSingleValue = 1,
         SupportsMultipleValues = 2,
         SupportsAllValue = 4
     }
 
+    // A parameter that a consumer offers; the URL filter below is told its choice by ParameterName instead.
     public class ConsumerParameter
     {
         public ConsumerParameter(string name, ConsumerParameterCapabilities capabilities)
         {
-            Name = name;
-            Capabilities = capabilities;
         }
-
-        public string Name { get; private set; }
-        public ConsumerParameterCapabilities Capabilities { get; private set; }
     }
 
     public interface IFilterValues
