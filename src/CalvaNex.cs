@@ -627,7 +627,7 @@ namespace DortaTec
             isSPFx = !string.IsNullOrEmpty(Page.Request.QueryString["ifr"]);
 
             if ( HttpContext.Current.Request.QueryString["aetrace"]!=null) {
-                aetrace = int.Parse(HttpContext.Current.Request.QueryString["aetrace"]);
+                int.TryParse(HttpContext.Current.Request.QueryString["aetrace"], out aetrace);
                 if( aetrace != 0 ) {
                     trace = true;
                 }
@@ -763,6 +763,10 @@ namespace DortaTec
             {
                 sFilter = searchFilter.Split(new char[] { ';' });
                 sPreset = searchFilter.Split(new char[] { ';' });
+                tbox = new TextBox[sFilter.Length];
+                combo = new DropDownList[sFilter.Length];
+                dtc = new DateTimeControl[sFilter.Length];
+                sqlFilter = new bool[sFilter.Length];
 
                 bool isTable=false;
                 for (int i=0;i<sFilter.Length;i++)
@@ -850,7 +854,7 @@ namespace DortaTec
                     {
                         label = label.Substring(1);
                     }
-                    l.Text += label + ":&nbsp;";
+                    l.Text += SPEncode.HtmlEncode(label) + ":&nbsp;";
                     l.EnableViewState = false;
 
                     if(isTable) {Controls.Add(new LiteralControl("<td>"));}

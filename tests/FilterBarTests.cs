@@ -16,6 +16,8 @@ public partial class WebPartTests
         Assert.DoesNotContain("Evaluation Version", page);
         string script = Regex.Match(page, "/(WebResource.axd[^\"]*)\"").Groups[1].Value.Replace("&amp;", "&");
         Assert.Contains("function resetAESCfilter()", site.Get(script));
+        Assert.Contains(">Region &lt;2026&gt;:&nbsp;</span>", site.Get("Default.aspx?filter=region|Region <2026>;!Minimum"));
+        Assert.Contains("name=\"Chart$AESCcomboChart10\"", site.Get("Default.aspx?filter=region;region;region;region;region;region;region;region;region;region;@product;!Minimum"));
     }
 
     [Fact]
