@@ -1533,13 +1533,13 @@ namespace DortaTec
             if (isSPFx)
             {
                 string wpID = HttpContext.Current.Request.QueryString["ifr"];
-                string himes = HttpContext.Current.Request.QueryString["ih"];
+                string iframeHeight = HttpContext.Current.Request.QueryString["ih"];
 
                 if( trace) {
-                  dmp += "<li>ih="+SPEncode.HtmlEncode(himes);
+                  dmp += "<li>ih="+SPEncode.HtmlEncode(iframeHeight);
                 }
 
-                if (string.IsNullOrEmpty(himes)) {
+                if (string.IsNullOrEmpty(iframeHeight)) {
                   string s = "<script type=\"text/javascript\">\n";
                   s += "window.onload=function() {window.parent.document.getElementById('AEIF_"+HttpUtility.JavaScriptStringEncode(wpID)+"').height=document.getElementById('" + ClientID + "').scrollHeight};\n";
                   s += "</script>\n";
