@@ -96,7 +96,7 @@ namespace DortaTec
         string footer = "";
         string chartURL = "https://chart.googleapis.com";
         int aetrace = 9999;
-        string https = "https";
+        string scheme = "https";
         string gridColor = "#ccc";
         string myField;
         bool isDisabled;
@@ -692,7 +692,7 @@ namespace DortaTec
                         break;
                     case "https":
                         if ( p=="1") {
-                            https = "http";
+                            scheme = "http";
                         }
                         break;
                     case "gridcolor":
@@ -1233,7 +1233,7 @@ namespace DortaTec
                 }
 
                 s += "<div id='" + wpInstance + "' style='width:" + _ChartWidth + "px;height:" + _ChartHeight + "px" + (backgroundImage != "" ? ";background:url(" + backgroundImage + ")" : "") + "'></div>\n";
-                s += "<script type='text/javascript' src='" + https + "://www.gstatic.com/charts/loader.js'></script>\n";
+                s += "<script type='text/javascript' src='" + scheme + "://www.gstatic.com/charts/loader.js'></script>\n";
                 s += "<script type='text/javascript'>\n";
                 s += "google.charts.load('current', {packages:['corechart','treemap']});\n";
                 s += "google.charts.setOnLoadCallback(function() {\n";
